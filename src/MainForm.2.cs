@@ -56,14 +56,9 @@ namespace VideoManager
             if (data.license == null || string.IsNullOrEmpty(data.license.key)) return;
             string key = data.license.key, inst = data.license.instId;
             // The key is copied before queuing, so the worker uses the values as they were when
-            // the check started. Both network calls run here, off the UI thread, and only the
-            // results are marshalled back. The empty catch drops the failure Invoke raises when
-            // the form is already closed or disposed.
-            ThreadPool.QueueUserWorkItem(delegate {
-                int dodo = DodoActivate(key);
-                string list = FetchRevoked();
-                try { this.Invoke(new MethodInvoker(delegate { ApplyCheckResult(dodo, list); })); } catch { }
-            });
+            // the check started. Both network calls run in RevocationCheck.Run, off the UI thread,
+            // and only the results are marshalled back.
+            ThreadPool.QueueUserWorkItem(new RevocationCheck { key = key, inst = inst, form = this }.Run);
         }
         void ApplyCheckResult(int dodo, string list) {
             try {
@@ -144,7 +139,7 @@ namespace VideoManager
                     // The font is set again after Ui.Primary, so the bold 12pt font stays even if
                     // Ui.Primary changes it.
                     btnTrial.Font = new Font("微软雅黑", 12, FontStyle.Bold); Ui.Primary(btnTrial); btnTrial.Font = new Font("微软雅黑", 12, FontStyle.Bold);
-                    btnTrial.Click += (s, ev) => { StartTrial(); dlg.DialogResult = DialogResult.OK; };
+                    btnTrial.Click += new TrialDialog { dlg = dlg, form = this }.StartTrial;
                     dlg.Controls.Add(btnTrial);
                     var note2 = new Label();
                     note2.Text = string.Format(L("试用期内不用填码，可用全部 {0} 个平台位；到期后回到 {1} 个，数据不会丢。"), 8, 2);
@@ -198,6 +193,22 @@ namespace VideoManager
                 // or activation may have changed the platform limit.
                 FillGrid(); UpdateStatus(L("就绪"));
             } finally { if (dlg != null) dlg.Dispose(); }
+        }
+        void SetActivating(bool on) { Application.UseWaitCursor = on; }
+        string IsLicenseKeyForThisApp(string key, bool warn) {
+            DateTime expires; int links; string err;
+            if (ParseKey(key, out expires, out links, out err)) return "ok";
+            if (warn) MessageBox.Show(err, L("激活失败"), MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            return err;
+        }
+        void ActivateLicense(string key, bool announce) {
+            // ActivateKey clears the instance id of a new key, so the one DodoActivate has just
+            // stored is put back.
+            string inst = data.license.instId, err;
+            if (!ActivateKey(key, out err)) { MessageBox.Show(err, L("激活失败"), MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
+            data.license.instId = inst; SaveData();
+            if (announce) MessageBox.Show(string.Format(L("激活成功，已解锁 {0} 个平台位。"), data.license.links), L("授权"), MessageBoxButtons.OK, MessageBoxIcon.Information);
+            StartRevocationCheck();
         }
         // ---------- UI ----------
         void BuildUI()

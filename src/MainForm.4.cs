@@ -129,7 +129,7 @@ namespace VideoManager
                     // way a manual check can reuse this result without going to the network again.
                     pendingUpdate = latest;
 
-                    try { this.BeginInvoke((MethodInvoker)delegate() {}); } catch { }
+                    try { this.BeginInvoke((MethodInvoker)new UpdateNotice { latest = latest, form = this }.Show); } catch { }
                 }
                 catch { }
             });
@@ -271,7 +271,7 @@ namespace VideoManager
             // The row Tag holds the record key. Rows without a matching record open nothing.
             if (fileName == null || !data.records.ContainsKey(fileName)) return;
 
-            VideoRecord rec = data.records[fileName];
+            Record rec = data.records[fileName];
             string curDate = "";
             // If there is no entry, curDate becomes null, and the text box shows that as empty.
             rec.platformDates.TryGetValue(p, out curDate);   // 已有日期;没有格子 = 未打卡
@@ -367,29 +367,15 @@ namespace VideoManager
                 Button del = new Button();
                 del.Text = L("删除"); del.Left = 20; del.Top = btnTop; del.Width = 100; del.Height = 38;
                 del.ForeColor = Color.FromArgb(180, 58, 58);
-                del.Click += delegate {
-                    rec.platformDates.Remove(p);
-                    SaveData();
-                    FillRow(row, rec);
-                    MarkDirtyAndSave();
-                    dlg.DialogResult = DialogResult.OK;
-                    dlg.Close();
-                };
+                PlatformCell cell = new PlatformCell { row = row, rec = rec, form = this, colIndex = colIndex, p = p };
+                PlatformDeleteHandler delHandler = new PlatformDeleteHandler { cell = cell, dlg = dlg };
+                del.Click += delHandler.Delete;
                 dlg.Controls.Add(del);
 
                 Button ok = new Button();
                 ok.Text = L("确定"); ok.Left = 140; ok.Top = btnTop; ok.Width = 100; ok.Height = 38;
-                ok.Click += delegate {
-                    string raw = txtDate.Text.Trim();   // 留空 = 不指定日期（显示为√）
-                    // An empty box is stored as an empty string, not removed. The platform still
-                    // counts as done and shows as √. The text is stored as typed, with no date
-                    // check here.
-                    rec.platformDates[p] = raw;
-                    SaveData();
-                    FillRow(row, rec);
-                    dlg.DialogResult = DialogResult.OK;
-                    dlg.Close();
-                };
+                // 留空 = 不指定日期（显示为√）
+                ok.Click += new PlatformDateEditor { deleteScope = delHandler, cell = cell, txtDate = txtDate }.Confirm;
                 dlg.Controls.Add(ok);
 
                 Button cancel = new Button();
@@ -591,20 +577,8 @@ namespace VideoManager
                 add.Kind = UiButton.Style.Ghost;
                 add.Text = L("＋ 添加平台");
                 add.Left = 16; add.Top = 14; add.Width = 140; add.Height = 34;
-                add.Click += delegate {
-                    int maxL = MaxLinks();
-                    // Checked against the row count, blank rows included.
-                    if (linkRows.Count >= maxL)
-                    {
-                        // 封顶提示：7 个平台 = 让你排齐一周。
-                        MessageBox.Show(string.Format(L("最多只需要 {0} 个平台链接设置（一周排齐）。"), 7), L("添加平台"));
-                        return;
-                    }
-                    AddLinkRow("", browserLabels, browserPaths);
-                    RenumberRows();
-                    UpdateLinkCount();
-                    flow.ScrollControlIntoView(linkRows[linkRows.Count - 1]);
-                };
+                LinkDialog linkDialog = new LinkDialog { dlg = dlg, form = this };
+                add.Click += new LinkDialogLayout { dialog = linkDialog, browserLabels = browserLabels, browserPaths = browserPaths }.OnAddLink;
                 bottom.Controls.Add(add);
                 linkAddBtn = add;                       // ＋添加平台 · 用量
                 UpdateLinkCount();
@@ -614,53 +588,7 @@ namespace VideoManager
                 ok.Kind = UiButton.Style.Primary;
                 ok.Text = L("保存");
                 ok.Left = 640; ok.Top = 14; ok.Width = 100; ok.Height = 34;
-                ok.Click += delegate {
-                    // 保存时才整理；没填完整的行丢弃，没设链接的视频不会打开任何网页
-                    List<string> plats = new List<string>();
-                    Dictionary<string, PlatformInfo> links = new Dictionary<string, PlatformInfo>();
-                    HashSet<string> name = new HashSet<string>();
-                    int maxL = MaxLinks();
-                    // The row index r also counts blank rows, so a blank row still uses a slot
-                    // toward the limit. Blank names are skipped, and a repeated name is dropped
-                    // with a notice; the check ignores case, so "YouTube" and "youtube" count as
-                    // the same. The duplicate check runs before the cap check. The first named row
-                    // at or past MaxLinks() stops the loop, and every row after it is discarded.
-                    for (int r = 0; r < linkRows.Count; r++)
-                    {
-                        string p = ((TextBox)linkRows[r].Controls["nm"]).Text.Trim();
-                        if (p.Length == 0) continue;
-                        string pn = p.ToLowerInvariant();
-                        if (name.Contains(pn))
-                        {
-                            MessageBox.Show(string.Format(L("「{0}」重复，已忽略重复的那个。"), p), L("提示"));
-                            continue;
-                        }
-                        if (r >= maxL)
-                        {
-                            MessageBox.Show(string.Format(L("试用期内最多保存 {0} 个平台。"), maxL) +
-                                          L("\r\n更多平台请从第 8 行起手工加，Widepost 不会自动接受"), L("提示"));
-                            break;
-                        }
-                        name.Add(pn);
-                        plats.Add(p);
-                        TextBox ut = (TextBox)linkRows[r].Controls["url"];
-                        Panel brWrap = (Panel)linkRows[r].Controls["brwrap"];
-                        ComboBox br = (ComboBox)brWrap.Controls["br"];
-                        PlatformInfo info = new PlatformInfo();
-                        info.url = NormalizeUrl(ut.Text);
-                        // Index 0 is stored as "", which OpenPublishUrl treats as the system
-                        // default browser.
-                        info.browser = br.SelectedIndex > 0 ? ((string)br.SelectedItem) : "";
-                        links[p] = info;
-                    }
-                    // Both collections are replaced as a whole, so links for platforms no longer
-                    // listed are dropped. Platform order follows row order.
-                    data.platforms = plats;
-                    data.links = links;
-                    SaveData();
-                    dlg.DialogResult = DialogResult.OK;
-                    dlg.Close();
-                };
+                ok.Click += linkDialog.Confirm;
                 UiButton cancel = new UiButton();
                 cancel.Kind = UiButton.Style.Ghost;
                 cancel.Text = L("取消");

@@ -59,6 +59,7 @@ namespace VideoManager
             grip.MouseDown += (s, e) =>
             {
                 if (e.Button != MouseButtons.Left) return;
+                if ((string)(grip.Tag ?? "") == "locked") return;
                 draggingRow = row;
                 draggingGrip = grip;
                 // Capturing the mouse keeps MouseMove and MouseUp coming to this grip while the

@@ -12,7 +12,7 @@ namespace VideoManager
         static readonly string[] VideoExts = { ".mp4", ".mov", ".mkv", ".avi", ".wmv", ".flv", ".m4v", ".ts", ".webm", ".mpg", ".mpeg", ".3gp", ".rmvb", ".rm" };
         // UI language ("zh" / "en"). The Chinese strings in the source ARE the keys, so the
         // built-in language needs no translation table at all; only English ships one.
-        static string uiLang = "zh";
+        internal static string uiLang = "zh";
         /// <summary>
         /// Keys must match the Chinese literal passed to L() character for character, or the
         /// English UI shows Chinese. Values keep their own spaces and line breaks because callers

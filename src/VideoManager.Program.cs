@@ -24,12 +24,13 @@ namespace VideoManager
         public Dictionary<string, int> colWidths { get; set; }
         public string uiLang { get; set; }
         public string uiSkin { get; set; }
+        public string licWelcome { get; set; }
         public LicenseState license { get; set; }
         /// <summary>
         /// Every collection and the license start non-null, and language and skin start as "zh" and
         /// "ink", so a fresh instance needs no null checks.
         /// </summary>
-        public AppData() { videoFolder = ""; platforms = new List<string>(); records = new Dictionary<string, Record>(); links = new Dictionary<string, PlatformInfo>(); autoUpload = false; uiWinW = 0; uiWinH = 0; colWidths = new Dictionary<string, int>(); uiLang = "zh"; uiSkin = "ink"; license = new LicenseState(); } }
+        public AppData() { videoFolder = ""; platforms = new List<string>(); records = new Dictionary<string, Record>(); links = new Dictionary<string, PlatformInfo>(); autoUpload = false; uiWinW = 0; uiWinH = 0; colWidths = new Dictionary<string, int>(); uiLang = "zh"; uiSkin = "ink"; licWelcome = ""; license = new LicenseState(); } }
     static class Program
     {
         /// <summary>

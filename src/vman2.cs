@@ -13,7 +13,7 @@ namespace VideoManager
     public partial class MainForm : Form
     {
         // 平台链接对话框
-        private sealed partial class aa
+        private sealed partial class LinkDialogLayout
         {
             public void OnRelayout(object sender, EventArgs e)
             {
@@ -25,7 +25,7 @@ namespace VideoManager
                 // Only rows with a non-blank name count toward the cap of 8, so an empty row never
                 // uses a slot.
                 int named = 0;
-                foreach (Panel r in em.ek.linkRows)
+                foreach (Panel r in dialog.form.linkRows)
                 {
                     TextBox t = (TextBox)r.Controls["nm"];
                     if (t.Text.Trim().Length > 0) named++;
@@ -34,7 +34,7 @@ namespace VideoManager
                 if (named >= maxSlots)
                 {
                     DateTime expires;
-                    string status = em.ek.LicStatus(out expires);
+                    string status = dialog.form.LicStatus(out expires);
                     string title = string.Format(L("平台位已满 ({0}/{1})"), named, 8);
                     string body;
                     bool offerUpgrade = true;
@@ -65,27 +65,27 @@ namespace VideoManager
                     MessageBox.Show(body, title, MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
                     // The message box is modal, so the licence dialog opens only after it is
                     // dismissed. Pro and trial users are not offered it.
-                    if (offerUpgrade) em.ek.ShowLicenseDialog();
+                    if (offerUpgrade) dialog.form.ShowLicenseDialog();
                     return;
                 }
 
                 // 有空行就先让用户填上，不再加新行
-                foreach (Panel r in em.ek.linkRows)
+                foreach (Panel r in dialog.form.linkRows)
                 {
                     TextBox t = (TextBox)r.Controls["nm"];
                     if (t.Text.Trim().Length == 0)
                     {
                         MessageBox.Show(L("有一行的平台名还空着：先填上名字，或把空行删掉，再添加新的。"), L("提示"), MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
-                        em.ek.linkFlow.ScrollControlIntoView(r);
+                        dialog.form.linkFlow.ScrollControlIntoView(r);
                         return;
                     }
                 }
-                em.ek.AddLinkRow("", browserLabels, browserPaths);
-                em.ek.LayoutTrialZone();
-                em.ek.RenumberRows();
-                em.ek.UpdateLinkCount();
+                dialog.form.AddLinkRow("", browserLabels, browserPaths);
+                dialog.form.LayoutTrialZone();
+                dialog.form.RenumberRows();
+                dialog.form.UpdateLinkCount();
                 // Scroll to the last row once numbering and the count are current.
-                em.ek.linkFlow.ScrollControlIntoView(em.ek.linkRows[em.ek.linkRows.Count - 1]);
+                dialog.form.linkFlow.ScrollControlIntoView(dialog.form.linkRows[dialog.form.linkRows.Count - 1]);
             }
 
             public void AlignButtons(object sender, EventArgs e)
