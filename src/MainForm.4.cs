@@ -551,6 +551,10 @@ namespace VideoManager
                 EventHandler relayout = delegate { LayoutTrialZone(); };
                 dlg.Resize += relayout;
                 flow.Resize += relayout;
+                LinkDialog linkDialog = new LinkDialog { dlg = dlg, form = this };
+                LinkDialogLayout layout = new LinkDialogLayout { dialog = linkDialog, browserLabels = browserLabels, browserPaths = browserPaths, h1 = h1, h2 = h2, h3 = h3 };
+                // 行宽和表头跟着窗口宽度走
+                flow.Resize += layout.Relayout;
 
                 // 首次弹链接设置 = 欢迎/提醒（只弹一次）
                 dlg.Shown += delegate {
@@ -577,8 +581,7 @@ namespace VideoManager
                 add.Kind = UiButton.Style.Ghost;
                 add.Text = L("＋ 添加平台");
                 add.Left = 16; add.Top = 14; add.Width = 140; add.Height = 34;
-                LinkDialog linkDialog = new LinkDialog { dlg = dlg, form = this };
-                add.Click += new LinkDialogLayout { dialog = linkDialog, browserLabels = browserLabels, browserPaths = browserPaths }.OnAddLink;
+                add.Click += layout.OnAddLink;
                 bottom.Controls.Add(add);
                 linkAddBtn = add;                       // ＋添加平台 · 用量
                 UpdateLinkCount();

@@ -23,3 +23,5 @@ if [ -z "$DISPLAY" ]; then
     sleep 1
 fi
 PATH="$here:$PATH" http_proxy=http://127.0.0.1:$port mono "$exe"
+# A language switch restarts the program in a new process: wait for that one too.
+while pgrep -f "mono $exe" >/dev/null; do sleep 1; done

@@ -115,6 +115,19 @@ namespace VideoManager.Tests
             return Grid(f).Rows.Cast<DataGridViewRow>().Select(r => (string)r.Cells["name"].Value).ToList();
         }
 
+        public static int Row(MainForm f, string file)
+        {
+            return Grid(f).Rows.Cast<DataGridViewRow>().First(r => (string)r.Tag == file).Index;
+        }
+
+        /// <summary>Mouse arguments for the cell of this video and column, as the grid raises them.</summary>
+        public static DataGridViewCellMouseEventArgs Mouse(MainForm f, string file, string column, MouseButtons button)
+        {
+            return new DataGridViewCellMouseEventArgs(Grid(f).Columns[column].Index, file == null ? -1 : Row(f, file), 5, 5, new MouseEventArgs(button, 2, 5, 5, 0));
+        }
+
+        public static object Cell(MainForm f, string file, string column) { return Grid(f).Rows[Row(f, file)].Cells[column].Value; }
+
         /// <summary>Waits, pumping messages, until the condition holds or the time is up.</summary>
         public static bool Until(Func<bool> cond, int ms = 15000)
         {
@@ -131,8 +144,8 @@ namespace VideoManager.Tests
 
     /// <summary>
     /// Answers the modal windows an action opens: each new one is handed, in order, to the next
-    /// step (posted to its message loop, so a step may open further windows). A window with no
-    /// step left is cancelled. Returns the text of each window: a message box's message, else the
+    /// step (posted to its message loop, so a step may open further windows; a step that throws
+    /// fails the test). A window with no step left is cancelled. Returns the text of each window: a message box's message, else the
     /// window title.
     /// </summary>
     static class Dialogs
@@ -142,21 +155,33 @@ namespace VideoManager.Tests
             List<string> seen = new List<string>();
             HashSet<Form> known = new HashSet<Form>(Application.OpenForms.Cast<Form>());
             int next = 0;
+            Exception failed = null;
             Timer timer = new Timer();
             timer.Interval = 50;
+            DateTime end = DateTime.Now.AddSeconds(30);
             timer.Tick += delegate {
+                if (DateTime.Now > end && failed == null)
+                {
+                    // A window left open by the test: close what is open, and fail.
+                    failed = new TimeoutException("dialogs still open: " + string.Join(", ", seen));
+                    foreach (Form f in Application.OpenForms.Cast<Form>().Where(x => x.Modal).ToList()) f.Close();
+                }
                 foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
                 {
                     if (known.Contains(f) || !f.Visible) continue;
                     known.Add(f);
                     seen.Add(TextOf(f));
                     Action<Form> step = next < steps.Length ? steps[next++] : Cancel;
-                    f.BeginInvoke((MethodInvoker)delegate { step(f); });
+                    f.BeginInvoke((MethodInvoker)delegate {
+                        try { step(f); }
+                        catch (Exception e) { if (failed == null) failed = e; f.Close(); }
+                    });
                 }
             };
             timer.Start();
             try { act(); }
             finally { timer.Stop(); timer.Dispose(); }
+            if (failed != null) throw new Exception("a dialog step failed", failed);
             return seen;
         }
 
@@ -188,6 +213,29 @@ namespace VideoManager.Tests
             Button b = Find<Button>(root, x => x.Text == text);
             Assert.True(b != null, "no button " + text);
             b.PerformClick();
+        }
+    }
+
+    /// <summary>A program (explorer.exe or a browser) that writes the arguments it is started with to a file.</summary>
+    sealed class Recorder
+    {
+        public readonly string Dir = Path.Combine(Path.GetTempPath(), "recorder-" + Guid.NewGuid().ToString("N"));
+        public readonly string Program;
+
+        public Recorder(string name)
+        {
+            Directory.CreateDirectory(Dir);
+            Program = Path.Combine(Dir, name);
+            File.WriteAllText(Program, "#!/bin/sh\nprintf '%s' \"$*\" > \"$0.args\"\n");
+            System.Diagnostics.Process.Start("chmod", "+x " + Program).WaitForExit();
+        }
+
+        /// <summary>The arguments of the first start, once it has happened.</summary>
+        public string Args()
+        {
+            string log = Program + ".args";
+            TestApp.Until(() => File.Exists(log) && File.ReadAllText(log).Length > 0, 5000);
+            return File.Exists(log) ? File.ReadAllText(log) : null;
         }
     }
 }
