@@ -65,7 +65,7 @@ def read_state(name):
     path = os.path.join(STATE, name)
     if not os.path.exists(path):
         return None
-    with open(path, encoding="utf-8") as f:
+    with open(path, encoding="utf-8", newline="") as f:
         return f.read()
 
 

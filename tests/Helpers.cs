@@ -168,7 +168,7 @@ namespace VideoManager.Tests
                 }
                 foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
                 {
-                    if (known.Contains(f) || !f.Visible) continue;
+                    if (known.Contains(f) || !f.Visible || !f.Modal) continue;
                     known.Add(f);
                     seen.Add(TextOf(f));
                     Action<Form> step = next < steps.Length ? steps[next++] : Cancel;
