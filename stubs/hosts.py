@@ -78,6 +78,7 @@ class Site(http.server.BaseHTTPRequestHandler):
         self.send_response(status)
         self.send_header("Content-Type", kind)
         self.send_header("Content-Length", str(len(data)))
+        self.send_header("Connection", "close")
         self.end_headers()
         self.wfile.write(data)
 
@@ -120,8 +121,8 @@ class Proxy(socketserver.StreamRequestHandler):
         self.wfile.write(b"HTTP/1.1 200 Connection established\r\n\r\n")
         self.wfile.flush()
         try:
-            tls = context_for(host).wrap_socket(self.connection, server_side=True)
-            Site(tls, self.client_address, self.server)
+            with context_for(host).wrap_socket(self.connection, server_side=True) as tls:
+                Site(tls, self.client_address, self.server)
         except (ssl.SSLError, OSError) as e:
             sys.stderr.write("hosts: %s: %s\n" % (host, e))
 

@@ -73,6 +73,7 @@ namespace VideoManager.Tests
                     }
                     catch (Exception e) { failed = e; }
                 });
+                t.IsBackground = true;
                 t.Start();
                 Assert.True(t.Join(30000));
                 Assert.Null(failed);

@@ -49,6 +49,14 @@ namespace VideoManager.Tests
         public readonly string Videos;
         readonly List<MainForm> forms = new List<MainForm>();
 
+        static TestApp()
+        {
+            // Every window starts background checks that wait on the network from pool threads;
+            // without spare threads and connections Mono queues those requests until they time out.
+            System.Threading.ThreadPool.SetMinThreads(64, 64);
+            System.Net.ServicePointManager.DefaultConnectionLimit = 64;
+        }
+
         public TestApp()
         {
             if (dataDir == null)

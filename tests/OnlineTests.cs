@@ -39,7 +39,7 @@ namespace VideoManager.Tests
                 Serve("version.txt", "1.2.0");
                 MainForm f = app.Start();
                 Label update = Priv.Get<Label>(f, "lblUpdate");
-                Assert.True(TestApp.Until(() => update.Visible));
+                Assert.True(TestApp.Until(() => update.Visible, 30000));
                 Assert.StartsWith("新版本 v1.2.0", update.Text);
             }
         }

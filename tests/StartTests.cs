@@ -111,6 +111,7 @@ namespace VideoManager.Tests
             {
                 MethodInfo main = typeof(MainForm).Assembly.GetType("VideoManager.Program").GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
                 Thread first = new Thread(() => main.Invoke(null, null));
+                first.IsBackground = true;
                 first.Start();
                 MainForm running = null;
                 Assert.True(TestApp.Until(() => (running = Application.OpenForms.OfType<MainForm>().FirstOrDefault(x => x.Visible)) != null));
