@@ -67,7 +67,7 @@ namespace VideoManager.Tests
                 Assert.Equal("2026-01-01", saved.platformDates["Q1"]);
                 Assert.Equal("01-01", TestApp.Cell(f, "a.mp4", "plat:Q1"));
 
-                Links(f, d => { Rows(f)[1].Controls["del"].Focus(); ((Button)Rows(f)[1].Controls["del"]).PerformClick(); Dialogs.Click(d, "取消"); }, Dialogs.Yes);
+                Links(f, d => { ((Button)Rows(f)[1].Controls["del"]).PerformClick(); Dialogs.Click(d, "取消"); }, Dialogs.Yes);
                 saved = app.Read().records["a.mp4"];
                 Assert.Equal(new[] { "Q1" }, app.Read().platforms);
                 Assert.Equal(new[] { "Q1" }, saved.platforms);
