@@ -1,23 +1,12 @@
-using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Windows.Forms;
 
 namespace VideoManager
 {
-    // 列头上的「＋ 添加平台」：虚线圆角框，鼠标移上去变强调色。
-    internal class UiDash : Button
+    // 列头上的「＋ 添加平台」：虚线圆角框，鼠标移上去变强调色（悬停状态沿用 UiButton 的）。
+    internal class UiDash : UiButton
     {
-        bool hot;
-
-        public UiDash()
-        {
-            SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
-        }
-
-        protected override void OnMouseEnter(EventArgs e) { hot = true; Invalidate(); base.OnMouseEnter(e); }
-        protected override void OnMouseLeave(EventArgs e) { hot = false; Invalidate(); base.OnMouseLeave(e); }
-
         protected override void OnPaint(PaintEventArgs e)
         {
             Skin s = Skin.Current;
