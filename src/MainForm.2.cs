@@ -334,7 +334,13 @@ namespace VideoManager
             grid.CellEndEdit += new DataGridViewCellEventHandler(Grid_CellEndEdit);
             grid.CellMouseClick += new DataGridViewCellMouseEventHandler(Grid_CellMouseClick);
             grid.CellMouseDoubleClick += new DataGridViewCellMouseEventHandler(Grid_CellMouseDoubleClick);
-            grid.ColumnHeaderMouseDoubleClick += new DataGridViewCellMouseEventHandler(Grid_ColumnHeaderMouseDoubleClick);
+            // Mono never raises ColumnHeaderMouseDoubleClick: a hit-tested double-click reaches the
+            // same handler on both runtimes.
+            grid.MouseDoubleClick += delegate (object s, MouseEventArgs e) {
+                DataGridView.HitTestInfo hit = grid.HitTest(e.X, e.Y);
+                if (hit.Type == DataGridViewHitTestType.ColumnHeader)
+                    Grid_ColumnHeaderMouseDoubleClick(s, new DataGridViewCellMouseEventArgs(hit.ColumnIndex, -1, e.X, e.Y, e));
+            };
             // An empty handler keeps DataGridView from showing its default error dialog for bad
             // cell values.
             grid.DataError += delegate { };

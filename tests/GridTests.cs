@@ -247,12 +247,14 @@ namespace VideoManager.Tests
             {
                 app.Video("b.mp4"); app.Video("c.mp4"); app.Video("a.mp4");
                 MainForm f = app.Start(app.Data());
-                Action sort = () => Priv.Call(f, "Grid_ColumnHeaderMouseDoubleClick", TestApp.Grid(f), TestApp.Mouse(f, null, "name", MouseButtons.Left));
+                DataGridView grid = TestApp.Grid(f);
+                System.Drawing.Rectangle head = grid.GetCellDisplayRectangle(grid.Columns["name"].Index, -1, false);
+                Action sort = () => Priv.Call(grid, "OnMouseDoubleClick", new MouseEventArgs(MouseButtons.Left, 2, head.X + 5, head.Y + 5, 0));
                 sort();
                 Assert.Equal(new[] { "a", "b", "c" }, TestApp.Names(f));
                 sort();
                 Assert.Equal(new[] { "c", "b", "a" }, TestApp.Names(f));
-                Assert.Equal(SortOrder.Descending, TestApp.Grid(f).Columns["name"].HeaderCell.SortGlyphDirection);
+                Assert.Equal(SortOrder.Descending, grid.Columns["name"].HeaderCell.SortGlyphDirection);
             }
         }
 

@@ -131,7 +131,7 @@ namespace VideoManager.Tests
         /// <summary>Mouse arguments for the cell of this video and column, as the grid raises them.</summary>
         public static DataGridViewCellMouseEventArgs Mouse(MainForm f, string file, string column, MouseButtons button)
         {
-            return new DataGridViewCellMouseEventArgs(Grid(f).Columns[column].Index, file == null ? -1 : Row(f, file), 5, 5, new MouseEventArgs(button, 2, 5, 5, 0));
+            return new DataGridViewCellMouseEventArgs(Grid(f).Columns[column].Index, Row(f, file), 5, 5, new MouseEventArgs(button, 2, 5, 5, 0));
         }
 
         public static object Cell(MainForm f, string file, string column) { return Grid(f).Rows[Row(f, file)].Cells[column].Value; }
