@@ -6,7 +6,7 @@ set -e
 here=$(cd "$(dirname "$0")" && pwd)
 state=${STANDIN_STATE:-$HOME/.stand-ins}
 port=${STANDIN_PORT:-18443}
-exe=$here/../src/bin/Debug/net48/VideoManager.exe
+exe=$(dirname "$here")/src/bin/Debug/net48/VideoManager.exe
 [ -f "$exe" ] || dotnet build "$here/../src/VideoManager.csproj" -nologo -v q
 mkdir -p "$state"
 [ -f "$state/version.txt" ] || echo 1.0.3 > "$state/version.txt"
@@ -23,5 +23,5 @@ if [ -z "$DISPLAY" ]; then
     sleep 1
 fi
 PATH="$here:$PATH" http_proxy=http://127.0.0.1:$port mono "$exe"
-# A language switch restarts the program in a new process: wait for that one too.
-while pgrep -f "mono $exe" >/dev/null; do sleep 1; done
+# A language switch restarts the program in a new process (as mono-sgen): wait for that one too.
+while pgrep -f "$exe" >/dev/null; do sleep 1; done
