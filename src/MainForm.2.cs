@@ -335,10 +335,10 @@ namespace VideoManager
             grid.CellMouseClick += new DataGridViewCellMouseEventHandler(Grid_CellMouseClick);
             grid.CellMouseDoubleClick += new DataGridViewCellMouseEventHandler(Grid_CellMouseDoubleClick);
             // Mono never raises ColumnHeaderMouseDoubleClick: a hit-tested double-click reaches the
-            // same handler on both runtimes.
+            // same handler on both runtimes, for the left button as .NET raises it.
             grid.MouseDoubleClick += delegate (object s, MouseEventArgs e) {
                 DataGridView.HitTestInfo hit = grid.HitTest(e.X, e.Y);
-                if (hit.Type == DataGridViewHitTestType.ColumnHeader)
+                if (e.Button == MouseButtons.Left && hit.Type == DataGridViewHitTestType.ColumnHeader)
                     Grid_ColumnHeaderMouseDoubleClick(s, new DataGridViewCellMouseEventArgs(hit.ColumnIndex, -1, e.X, e.Y, e));
             };
             // An empty handler keeps DataGridView from showing its default error dialog for bad
