@@ -27,7 +27,7 @@ namespace VideoManager
             {"筛选","Filter"},{"鼠标说明","Help"},{"语言","Language"},{"外观","Look"},
             {"界面外观","Appearance"},{"选一套配色，选中即生效。界面文字与功能完全一样。","Pick a palette — it applies right away. Text and features stay the same."},
             {"应用","Apply"},{"检查更新","Check updates"},{"无法检查更新，请稍后再试。","Couldn't check for updates. Please try again later."},
-            {"发现新版本","New version available: v"},{"当前版本","Current version: v"},{"要打开下载页面吗？","Open the download page?"},
+            {"发现新版本","New version available:"},{"当前版本","Current version:"},{"要打开下载页面吗？","Open the download page?"},
             {"你已经是最新版本。","You're up to date. "},{"点此下载","click to download"},{"新版本","New version"},
             {"视频名称","Video"},{"计划表","Plan"},{"星期","Weekday"},
             {"直接修改名称后按回车，文件夹里的视频文件会同步改名","Edit the name, press Enter — the file itself is renamed too"},
