@@ -168,8 +168,6 @@ namespace VideoManager
             }
             e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
             string text = e.Value == null ? "" : e.Value.ToString();
-            // A "√" value is painted the same way as an empty cell.
-            if (text == "√") text = "";
             Rectangle r = e.CellBounds;
             if (text.Length > 0)
             {

@@ -357,6 +357,7 @@ namespace VideoManager
                     // The calendar now sets the date, so a leftover day offset would no longer
                     // match it.
                     txtDays.Text = "";
+                    SyncDatePreview(txtDate, lblWeek, cal);
                     syncing = false;
                 };
                 // ---- 联动结束 ----

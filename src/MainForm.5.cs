@@ -26,9 +26,9 @@ namespace VideoManager
             row.Width = 838;
             row.Height = 36;
             row.Margin = new Padding(2, 3, 2, 3);
-            // Tag keeps the name the row was loaded with. ApplyLinkRows compares it with the
-            // edited text to detect a rename. An empty Tag marks a new row, which is never treated
-            // as a rename.
+            // Tag keeps the name the row was loaded or last applied with. ApplyLinkRows compares it
+            // with the edited text to detect a rename. An empty Tag marks a new row, which is never
+            // treated as a rename.
             row.Tag = name ?? "";
 
             Label seq = new Label();
@@ -234,8 +234,10 @@ namespace VideoManager
             if (linkTip != null) linkTip.SetToolTip(btnDel, L("删除平台 + 打卡日志"));
             btnDel.Click += (s, e) =>
             {
-                // A row with a blank name is removed without asking.
+                // A new row with a blank name is removed without asking; a cleared row asks by the
+                // name it was loaded with.
                 string platName = txtName.Text.Trim();
+                if (platName.Length == 0) platName = (string)row.Tag;
                 if (platName.Length > 0 &&
                     MessageBox.Show(L("删除平台及其打卡日志：") + platName, L("提示"), MessageBoxButtons.YesNo) != DialogResult.Yes)
                     return;
@@ -338,6 +340,9 @@ namespace VideoManager
                 TextBox txtName = (TextBox)row.Controls["nm"];
                 string platName = txtName.Text.Trim();
                 if (platName.Length == 0) continue;
+                // The row now stands for its current name, so a later rename in the same dialog
+                // starts from it.
+                row.Tag = platName;
                 TextBox txtUrl = (TextBox)row.Controls["url"];
                 ComboBox combo = (ComboBox)((Panel)row.Controls["brwrap"]).Controls["br"];
                 PlatformInfo info = GetLink(platName);
@@ -597,6 +602,8 @@ namespace VideoManager
                     btnFilter.Text = FilterText();
                     FillGrid();
                 }
+                btnFont.Dispose();
+                dlg.Font.Dispose();
             }
         }
 

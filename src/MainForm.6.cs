@@ -457,10 +457,10 @@ namespace VideoManager
             }
 
             /// <summary>
-            /// Typing in the days box shifts the date in the date box, or today if that box doesn't
-            /// parse. For example, -7 moves it a week back. A lone "-" or any other non-integer is
-            /// ignored until it parses. The shifted text is written while syncing is set, so
-            /// DateChanged doesn't run a second preview.
+            /// Typing in the days box sets the date box to today shifted by that many days, so each
+            /// keystroke of a longer number starts again from today. For example, -7 gives a week
+            /// ago. A lone "-" or any other non-integer is ignored until it parses. The shifted text
+            /// is written while syncing is set, so DateChanged doesn't run a second preview.
             /// </summary>
             internal void DaysChanged(object sender, EventArgs e)
             {
@@ -469,8 +469,7 @@ namespace VideoManager
                 if (t.Length == 0) return;
                 int n;
                 if (!int.TryParse(t, out n)) return;
-                DateTime baseDate;
-                if (!DateTime.TryParse(txtDate.Text.Trim(), out baseDate)) baseDate = DateTime.Now.Date;
+                DateTime baseDate = DateTime.Now.Date;
                 syncing = true;
                 txtDate.Text = baseDate.AddDays(n).ToString("yyyy-MM-dd");
                 cell.form.SyncDatePreview(txtDate, lblWeek, cal);

@@ -393,9 +393,9 @@ namespace VideoManager
                 // Partial input such as a lone "-" fails to parse and leaves the date untouched.
                 if (!int.TryParse(s, out days)) return;
                 DateTime from;
-                // The offset counts from the date in the box, or from today when that box does not
-                // parse. With 2026-11-01 in the box, 30 gives 2026-12-01 and -1 gives 2026-10-31.
-                if (!DateTime.TryParse(txtDate.Text.Trim(), out from)) from = DateTime.Now.Date;
+                // The offset counts from today, not from the date in the box, which an earlier
+                // keystroke of the same number has already shifted.
+                from = DateTime.Now.Date;
                 syncing = true;
                 txtDate.Text = from.AddDays(days).ToString("yyyy-MM-dd");
                 rowScope.owner.SyncDatePreview(txtDate, lblWeek, cal);

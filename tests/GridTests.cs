@@ -137,10 +137,19 @@ namespace VideoManager.Tests
             using (TestApp app = new TestApp())
             {
                 MainForm f = app.Start(Ticked(app, "P1"));
-                Dialogs.Run(() => Priv.Call(f, "Grid_CellMouseClick", TestApp.Grid(f), TestApp.Mouse(f, "a.mp4", "plat:P1", MouseButtons.Right)),
-                    d => { DateBox(d).Text = "2026-02-03"; Dialogs.Click(d, "确定"); });
+                Action open = () => Priv.Call(f, "Grid_CellMouseClick", TestApp.Grid(f), TestApp.Mouse(f, "a.mp4", "plat:P1", MouseButtons.Right));
+                Dialogs.Run(open, d => { DateBox(d).Text = "2026-02-03"; Dialogs.Click(d, "确定"); });
                 Assert.Equal("2026-02-03", app.Read().records["a.mp4"].platformDates["P1"]);
                 Assert.Equal("02-03", TestApp.Cell(f, "a.mp4", "plat:P1"));
+
+                string week = null;
+                Dialogs.Run(open, d => {
+                    Dialogs.Find<MonthCalendar>(d, c => true).SetDate(new DateTime(2026, 3, 2));
+                    week = Dialogs.Find<Label>(d, l => l.Text.StartsWith("星期：")).Text;
+                    Dialogs.Click(d, "确定");
+                });
+                Assert.Equal("星期：星期一", week);
+                Assert.Equal("2026-03-02", app.Read().records["a.mp4"].platformDates["P1"]);
             }
         }
 

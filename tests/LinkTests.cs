@@ -72,6 +72,18 @@ namespace VideoManager.Tests
                 Assert.Equal(new[] { "Q1" }, app.Read().platforms);
                 Assert.Equal(new[] { "Q1" }, saved.platforms);
                 Assert.False(saved.platformDates.ContainsKey("P2"));
+
+                // Deleting a row applies the rename typed before it; renaming back afterwards
+                // still keeps the ticks.
+                Links(f, d => {
+                    Name(Rows(f)[0]).Text = "R1";
+                    AddRow(d);
+                    ((Button)Rows(f)[1].Controls["del"]).PerformClick();
+                    Name(Rows(f)[0]).Text = "Q1";
+                    Dialogs.Click(d, "保存");
+                });
+                Assert.Equal(new[] { "Q1" }, app.Read().platforms);
+                Assert.Equal("2026-01-01", app.Read().records["a.mp4"].platformDates["Q1"]);
             }
         }
 
