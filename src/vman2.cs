@@ -392,10 +392,9 @@ namespace VideoManager
                 int days;
                 // Partial input such as a lone "-" fails to parse and leaves the date untouched.
                 if (!int.TryParse(s, out days)) return;
-                DateTime from;
                 // The offset counts from today, not from the date in the box, which an earlier
                 // keystroke of the same number has already shifted.
-                from = DateTime.Now.Date;
+                DateTime from = DateTime.Now.Date;
                 syncing = true;
                 txtDate.Text = from.AddDays(days).ToString("yyyy-MM-dd");
                 rowScope.owner.SyncDatePreview(txtDate, lblWeek, cal);
