@@ -235,7 +235,7 @@ namespace VideoManager
             btnDel.Click += (s, e) =>
             {
                 // A new row with a blank name is removed without asking; a cleared row asks by the
-                // name it was loaded with.
+                // name in its Tag.
                 string platName = txtName.Text.Trim();
                 if (platName.Length == 0) platName = (string)row.Tag;
                 if (platName.Length > 0 &&
