@@ -214,7 +214,7 @@ namespace VideoManager
         void BuildUI()
         {
             Ui.Use(data.uiSkin);
-            this.Text = L("Zenbedor — 视频上传打卡器") + "  v1.0.3";
+            this.Text = L("Zenbedor — 视频上传打卡器") + "  v" + AppVersion;
             // Stored sizes at or below these limits, such as 0 when nothing was saved, fall back
             // to the defaults.
             int winW = data.uiWinW > 400 ? data.uiWinW : 1040;
@@ -243,7 +243,7 @@ namespace VideoManager
             var brand = new Label(); brand.Name = "brand"; brand.Text = "Zenbedor";
             brand.Font = new Font("微软雅黑", 11.5f, FontStyle.Bold); brand.ForeColor = Ui.Ink; brand.AutoSize = true;
             top.Controls.Add(brand);
-            lblBrandVer = new Label(); lblBrandVer.Name = "brandVer"; lblBrandVer.Text = "v1.0.3";
+            lblBrandVer = new Label(); lblBrandVer.Name = "brandVer"; lblBrandVer.Text = "v" + AppVersion;
             lblBrandVer.Font = new Font("微软雅黑", 8f); lblBrandVer.ForeColor = Ui.Ink3;
             lblBrandVer.TextAlign = ContentAlignment.MiddleCenter;
             lblBrandVer.Paint += delegate (object s, PaintEventArgs e) {
@@ -414,7 +414,7 @@ namespace VideoManager
             lblUpdate.Click += delegate { OpenUrl("https://github.com/example-user/example-app/releases/latest"); };
 
             lblVersion = new Label();
-            lblVersion.AutoSize = true; lblVersion.Text = "v1.0.3";
+            lblVersion.AutoSize = true; lblVersion.Text = "v" + AppVersion;
             lblVersion.ForeColor = Ui.Ink3; lblVersion.BackColor = Ui.Surface;
             lblVersion.Font = new Font("微软雅黑", 8.5f);
 

@@ -356,7 +356,7 @@ namespace VideoManager
             {
                 form.lblUpdate.Text = L("新版本") + " v" + latest + " · " + L("点此下载");
                 form.tipBar.SetToolTip(form.lblUpdate,
-                    L("发现新版本") + " v" + latest + "\r\n" + L("当前版本") + " v1.0.3");
+                    L("发现新版本") + " v" + latest + "\r\n" + L("当前版本") + " v" + AppVersion);
                 form.lblUpdate.Visible = true;
                 form.LayoutStatus();
             }
