@@ -518,7 +518,7 @@ namespace VideoManager
                     int maxL = MaxLinks();
                     if (linkRows.Count <= maxL) return;           // 没到锁定那行
                     int first = maxL;                              // 第一行被锁定的行号(0起)
-                    int last  = Math.Min(linkRows.Count, 8) - 1;   // 最多圈到第 8 行
+                    int last  = Math.Min(linkRows.Count, ProLinks) - 1;   // 最多圈到第 8 行
                     if (last < first) return;                      // 没有被锁定的行
                     Rectangle a = linkRows[first].Bounds;
                     Rectangle b = linkRows[last].Bounds;
@@ -638,7 +638,7 @@ namespace VideoManager
         {
             if (linkAddBtn == null || linkRows == null) return;
             int n = linkRows.Count;
-            linkAddBtn.Text = string.Format(L("＋ 添加平台 {0}/{1}"), n, 8);
+            linkAddBtn.Text = string.Format(L("＋ 添加平台 {0}/{1}"), n, ProLinks);
         }
 
         // 重排序号，并按上限给每行上锁 / 解锁

@@ -458,7 +458,7 @@ namespace VideoManager
                 grid.Columns.Add(pc);
             }
             // The add-platform column appears only while fewer than 8 platforms exist.
-            if (data.platforms == null || data.platforms.Count < 8)
+            if (data.platforms == null || data.platforms.Count < ProLinks)
             {
                 DataGridViewTextBoxColumn ac = new DataGridViewTextBoxColumn();
                 ac.Name = "addPlat";

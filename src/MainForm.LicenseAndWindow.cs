@@ -91,14 +91,14 @@ namespace VideoManager
             switch (st) {
                 case "pro": return string.Format(L("Pro · 到期 {0}"), d.ToString("yyyy-MM-dd"));
                 case "trial": return string.Format(L("试用中 · 剩 {0} 天"), Math.Max(0, (int)(d - DateTime.Today).TotalDays));
-                case "trialover": return string.Format(L("试用已结束 · 免费版 {0} 个平台 · 点此续费"), 2);
-                case "expired": return string.Format(L("授权已到期 · 免费版 {0} 个平台 · 点此续费"), 2);
+                case "trialover": return string.Format(L("试用已结束 · 免费版 {0} 个平台 · 点此续费"), FreeLinks);
+                case "expired": return string.Format(L("授权已到期 · 免费版 {0} 个平台 · 点此续费"), FreeLinks);
                 case "invalid": return L("授权码无效 · 点此重新输入");
-                case "revoked": return string.Format(L("授权已被撤销 · 免费版 {0} 个平台 · 点此查看"), 2);
-                case "stale": return string.Format(L("需要联网确认授权 · 免费版 {0} 个平台 · 点此查看"), 2);
-                case "devlimit": return string.Format(L("授权已在另一台电脑激活 · 免费版 {0} 个平台 · 点此查看"), 2);
+                case "revoked": return string.Format(L("授权已被撤销 · 免费版 {0} 个平台 · 点此查看"), FreeLinks);
+                case "stale": return string.Format(L("需要联网确认授权 · 免费版 {0} 个平台 · 点此查看"), FreeLinks);
+                case "devlimit": return string.Format(L("授权已在另一台电脑激活 · 免费版 {0} 个平台 · 点此查看"), FreeLinks);
                 case "wrongmachine": return L("授权属于另一台电脑 · 点此查看");
-                default: return string.Format(L("免费版 · {0} 个平台 · 点此升级"), 2);
+                default: return string.Format(L("免费版 · {0} 个平台 · 点此升级"), FreeLinks);
             }
         }
         void ShowLicenseDialog() {
@@ -121,16 +121,16 @@ namespace VideoManager
                 var note = new Label();
                 string txt;
                 if (st == "pro") txt = string.Format(L("已解锁 {0} 个平台位。到期后多余的平台会隐藏，记录不会被删除。"), data.license.links);
-                else if (st == "trial") txt = string.Format(L("试用期内最多 {0} 个平台位，到期后回到 {1} 个。"), 8, 2);
+                else if (st == "trial") txt = string.Format(L("试用期内最多 {0} 个平台位，到期后回到 {1} 个。"), ProLinks, FreeLinks);
                 else if (st == "trialover") txt = string.Format(L("试用已结束。已配置的平台从第 {0} 个起不再显示，数据仍保留在文件里，续费后立刻恢复。"), 3);
                 else if (st == "expired") txt = string.Format(L("授权已到期。已配置的平台从第 {0} 个起不再显示，数据仍保留，续费后立刻恢复。"), 3);
                 else if (st == "wrongmachine") txt = L("这个授权码是在另一台电脑上激活的。换电脑请联系支持换绑。");
                 else if (st == "revoked") txt = string.Format(L("这个授权码已被撤销（通常是已退款）。已配置的平台从第 {0} 个起不再显示，数据仍保留在文件里。"), 3);
-                else if (st == "stale") txt = string.Format(L("软件已有 72 小时没能确认授权状态，暂时回到 {0} 个平台位。联网后自动恢复，原来的平台不会丢。"), 2);
-                else if (st == "devlimit") txt = string.Format(L("这枚授权码已经在另一台电脑上激活了（一码一机）。如果那是你的旧电脑，请在那里退出授权，或联系支持解绑后再用。当前回到 {0} 个平台位，数据不丢。"), 2);
+                else if (st == "stale") txt = string.Format(L("软件已有 72 小时没能确认授权状态，暂时回到 {0} 个平台位。联网后自动恢复，原来的平台不会丢。"), FreeLinks);
+                else if (st == "devlimit") txt = string.Format(L("这枚授权码已经在另一台电脑上激活了（一码一机）。如果那是你的旧电脑，请在那里退出授权，或联系支持解绑后再用。当前回到 {0} 个平台位，数据不丢。"), FreeLinks);
                 else if (st == "invalid") txt = L("本地保存的授权码校验不通过，请重新输入。");
-                else if (noTrial) txt = string.Format(L("免费版最多 {0} 个平台位。点下方按钮开始 {1} 天试用，或直接输入授权码。"), 2, TrialDays);
-                else txt = string.Format(L("免费版最多 {0} 个平台位。加到第 {1} 个时开始 {2} 天试用。"), 2, 3, TrialDays);
+                else if (noTrial) txt = string.Format(L("免费版最多 {0} 个平台位。点下方按钮开始 {1} 天试用，或直接输入授权码。"), FreeLinks, TrialDays);
+                else txt = string.Format(L("免费版最多 {0} 个平台位。加到第 {1} 个时开始 {2} 天试用。"), FreeLinks, 3, TrialDays);
                 note.Text = txt; note.Left = 24; note.Top = 56; note.Width = 500; note.Height = 52;
                 note.ForeColor = Ui.Ink2; dlg.Controls.Add(note);
                 if (noTrial) {
@@ -142,7 +142,7 @@ namespace VideoManager
                     btnTrial.Click += new TrialDialog { dlg = dlg, form = this }.StartTrial;
                     dlg.Controls.Add(btnTrial);
                     var note2 = new Label();
-                    note2.Text = string.Format(L("试用期内不用填码，可用全部 {0} 个平台位；到期后回到 {1} 个，数据不会丢。"), 8, 2);
+                    note2.Text = string.Format(L("试用期内不用填码，可用全部 {0} 个平台位；到期后回到 {1} 个，数据不会丢。"), ProLinks, FreeLinks);
                     note2.Left = 24; note2.Top = 162; note2.Width = 496; note2.Height = 26; note2.ForeColor = Color.DimGray;
                     dlg.Controls.Add(note2);
                 }

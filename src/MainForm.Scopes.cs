@@ -30,37 +30,37 @@ namespace VideoManager
                     TextBox t = (TextBox)r.Controls["nm"];
                     if (t.Text.Trim().Length > 0) named++;
                 }
-                int maxSlots = 8;
+                int maxSlots = ProLinks;
                 if (named >= maxSlots)
                 {
                     DateTime expires;
                     string status = dialog.form.LicStatus(out expires);
-                    string title = string.Format(L("平台位已满 ({0}/{1})"), named, 8);
+                    string title = string.Format(L("平台位已满 ({0}/{1})"), named, ProLinks);
                     string body;
                     bool offerUpgrade = true;
                     if (status == "pro")
                     {
-                        title = string.Format(L("平台数量已满 ({0}/{1})"), named, 8);
-                        body = string.Format(L("Pro 版最多 {0} 个平台位，已经加满了。"), 8)
-                            + "\r\n" + string.Format(L("免费版：{0} 个平台位"), 2)
-                            + "\r\n" + string.Format(L("Pro：{0} 个平台位"), 8);
+                        title = string.Format(L("平台数量已满 ({0}/{1})"), named, ProLinks);
+                        body = string.Format(L("Pro 版最多 {0} 个平台位，已经加满了。"), ProLinks)
+                            + "\r\n" + string.Format(L("免费版：{0} 个平台位"), FreeLinks)
+                            + "\r\n" + string.Format(L("Pro：{0} 个平台位"), ProLinks);
                         offerUpgrade = false;
                     }
                     else if (status == "trial")
                     {
-                        body = string.Format(L("目前您正处于试用期，已解锁全部 {0} 个平台位（与 Pro 版相同）。"), 8)
-                            + "\r\n" + string.Format(L("试用期结束后，若未升级，平台位将降至免费版的 {0} 个。"), 2)
-                            + "\r\n" + string.Format(L("升级 Pro 版即可保留 {0} 个平台位。"), 8)
-                            + "\r\n\r\n" + string.Format(L("当前状态：试用期（{0} 个平台位，与 Pro 版相同）"), 8)
-                            + "\r\n" + string.Format(L("免费版：{0} 个平台位"), 2)
-                            + "\r\n" + string.Format(L("升级 Pro：保留这 {0} 个平台位。"), 8);
+                        body = string.Format(L("目前您正处于试用期，已解锁全部 {0} 个平台位（与 Pro 版相同）。"), ProLinks)
+                            + "\r\n" + string.Format(L("试用期结束后，若未升级，平台位将降至免费版的 {0} 个。"), FreeLinks)
+                            + "\r\n" + string.Format(L("升级 Pro 版即可保留 {0} 个平台位。"), ProLinks)
+                            + "\r\n\r\n" + string.Format(L("当前状态：试用期（{0} 个平台位，与 Pro 版相同）"), ProLinks)
+                            + "\r\n" + string.Format(L("免费版：{0} 个平台位"), FreeLinks)
+                            + "\r\n" + string.Format(L("升级 Pro：保留这 {0} 个平台位。"), ProLinks);
                         offerUpgrade = false;
                     }
                     else
                     {
-                        body = string.Format(L("最多 {0} 个平台位，已经加满了。"), 8)
+                        body = string.Format(L("最多 {0} 个平台位，已经加满了。"), ProLinks)
                             + "\r\n\r\n" + string.Format(L("第 {0} 个起的平台现在只能打卡记日期，不会自动打开上传页。"), 3)
-                            + "\r\n" + string.Format(L("升级 Pro 后这 {0} 个平台全部可用。"), 8);
+                            + "\r\n" + string.Format(L("升级 Pro 后这 {0} 个平台全部可用。"), ProLinks);
                     }
                     MessageBox.Show(body, title, MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
                     // The message box is modal, so the licence dialog opens only after it is

@@ -254,7 +254,7 @@ namespace VideoManager
                 form.StartTrialNow();
                 // L() runs on the template before Format, so the translated text must keep {0} and
                 // {1}.
-                MessageBox.Show(string.Format(L("试用已开始，{0} 天内可用全部 {1} 个平台位。"), TrialDays, 8),
+                MessageBox.Show(string.Format(L("试用已开始，{0} 天内可用全部 {1} 个平台位。"), TrialDays, ProLinks),
                     L("授权"), MessageBoxButtons.OK, MessageBoxIcon.Information);
                 // DialogResult is set before Close so ShowDialog returns OK and the caller can
                 // tell a started trial from a cancel.
