@@ -91,7 +91,7 @@ namespace VideoManager
             public void AlignButtons(object sender, EventArgs e)
             {
                 int w = bottom.ClientSize.Width;
-                btnCancel.Left = w - btnCancel.Width - TrialDays;
+                btnCancel.Left = w - btnCancel.Width - 14;
                 // OK sits 12 px left of Cancel.
                 btnOk.Left = btnCancel.Left - btnOk.Width - 12;
             }
@@ -322,7 +322,7 @@ namespace VideoManager
                 // Both buttons are centred on btnOk's height. A 56 px bar with 32 px buttons gives
                 // a top of 12.
                 int top = (bottom.Height - btnOk.Height) / 2;
-                btnCancel.Left = w - btnCancel.Width - TrialDays;
+                btnCancel.Left = w - btnCancel.Width - 14;
                 btnOk.Left = btnCancel.Left - btnOk.Width - 10;
                 btnOk.Top = top;
                 btnCancel.Top = top;
