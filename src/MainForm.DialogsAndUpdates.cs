@@ -376,7 +376,7 @@ namespace VideoManager
                 Button ok = new Button();
                 ok.Text = L("确定"); ok.Left = 140; ok.Top = btnTop; ok.Width = 100; ok.Height = 38;
                 // 留空 = 不指定日期（显示为√）
-                ok.Click += new PlatformDateEditor { deleteScope = delHandler, cell = cell, txtDate = txtDate }.Confirm;
+                ok.Click += new PlatformDateEditor { deleteHandler = delHandler, cell = cell, txtDate = txtDate }.Confirm;
                 dlg.Controls.Add(ok);
 
                 Button cancel = new Button();
@@ -513,8 +513,8 @@ namespace VideoManager
                 // 试用圈：用虚线框把超出上限、被锁定的行圈出来
                 flow.Paint += delegate (object s, PaintEventArgs e) {
                     if (linkRows == null) return;
-                    DateTime firstDisc;
-                    string status = LicStatus(out firstDisc);
+                    DateTime until;
+                    string status = LicStatus(out until);
                     int maxL = MaxLinks();
                     if (linkRows.Count <= maxL) return;           // 没到锁定那行
                     int first = maxL;                              // 第一行被锁定的行号(0起)
@@ -559,8 +559,8 @@ namespace VideoManager
 
                 // 首次弹链接设置 = 欢迎/提醒（只弹一次）
                 dlg.Shown += delegate {
-                    DateTime disc;
-                    if (LicStatus(out disc) != "trial") return;
+                    DateTime until;
+                    if (LicStatus(out until) != "trial") return;
                     if (data.licWelcome == "Y") return;   // 弹过了就不再弹
                     data.licWelcome = "Y";
                     SaveData();

@@ -393,7 +393,7 @@ namespace VideoManager
             return full;
         }
 
-        private string WeekdayCN(string full)
+        private string WeekdayName(string full)
         {
             DateTime dt;
             if (!DateTime.TryParse(full, out dt)) return "";
@@ -415,7 +415,7 @@ namespace VideoManager
             DateTime dt;
             if (DateTime.TryParse(txtDate.Text.Trim(), out dt))
             {
-                lblWeek.Text = L("星期：") + WeekdayCN(dt.ToString("yyyy-MM-dd"));
+                lblWeek.Text = L("星期：") + WeekdayName(dt.ToString("yyyy-MM-dd"));
                 lblWeek.ForeColor = Color.FromArgb(0, 102, 204);
                 // MonthCalendar throws for dates outside its MinDate–MaxDate range. In that case
                 // the calendar keeps its previous selection.
@@ -527,7 +527,7 @@ namespace VideoManager
                 row.Tag = f;
                 row.Cells["name"].Value = StripExt(f);
                 row.Cells["date"].Value = r.date ?? "";
-                row.Cells["week"].Value = WeekdayCN(r.date ?? "");
+                row.Cells["week"].Value = WeekdayName(r.date ?? "");
                 foreach (string plat in ActivePlatforms())
                 {
                     string disp = "";

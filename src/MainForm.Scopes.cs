@@ -430,7 +430,7 @@ namespace VideoManager
                     rowScope.rec.date = d.ToString("yyyy-MM-dd");
                 }
                 rowScope.row.Cells["date"].Value = rowScope.rec.date ?? "";
-                rowScope.row.Cells["week"].Value = rowScope.owner.WeekdayCN(rowScope.rec.date ?? "");
+                rowScope.row.Cells["week"].Value = rowScope.owner.WeekdayName(rowScope.rec.date ?? "");
                 // The record and grid cells are updated before saving, so the saved data and the
                 // grid agree when the dialog closes.
                 rowScope.owner.SaveData();

@@ -435,7 +435,7 @@ namespace VideoManager
 
         sealed class PlatformDateEditor
         {
-            public PlatformDeleteHandler deleteScope;
+            public PlatformDeleteHandler deleteHandler;
             public PlatformCell cell;
             public TextBox txtDate;
             public TextBox txtDays;
@@ -513,8 +513,8 @@ namespace VideoManager
                     // and the file agree.
                     cell.row.Cells[cell.colIndex].Value = text.Length == 0 ? "√" : cell.form.ShortDate(cell.rec.platformDates[cell.p]);
                     cell.form.SaveData();
-                    deleteScope.dlg.DialogResult = DialogResult.OK;
-                    deleteScope.dlg.Close();
+                    deleteHandler.dlg.DialogResult = DialogResult.OK;
+                    deleteHandler.dlg.Close();
             }
         }
 
