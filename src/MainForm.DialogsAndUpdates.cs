@@ -246,14 +246,13 @@ namespace VideoManager
 
                 if (f.ShowDialog(this) != DialogResult.OK) return;
 
-                string sel = langSel;
                 // Choosing the language already in use closes the dialog without saving or
                 // restarting.
-                if (sel == uiLang) return;
+                if (langSel == uiLang) return;
 
                 // The choice must be saved before the new process starts, because that process
                 // reads it at startup.
-                data.uiLang = sel;
+                data.uiLang = langSel;
                 data.uiWinW = this.Width;     // 顺手记下当前窗口尺寸，重启后尽量还原
                 data.uiWinH = this.Height;
                 SaveData();
@@ -351,9 +350,7 @@ namespace VideoManager
                 cal.DateChanged += delegate(object s, DateRangeEventArgs e) {
                     if (syncing) return;
                     syncing = true;
-                    DateTime dt;
-                    dt = e.Start.Date;
-                    txtDate.Text = dt.ToString("yyyy-MM-dd");
+                    txtDate.Text = e.Start.Date.ToString("yyyy-MM-dd");
                     // The calendar now sets the date, so a leftover day offset would no longer
                     // match it.
                     txtDays.Text = "";

@@ -522,10 +522,9 @@ namespace VideoManager
                 };
                 foreach (UiButton platBtn in platBtns)
                 {
-                    UiButton clicked = platBtn;
-                    clicked.Click += (s, e) =>
+                    platBtn.Click += (s, e) =>
                     {
-                        string tagName = (string)clicked.Tag;
+                        string tagName = (string)platBtn.Tag;
                         if (sel.Contains(tagName)) sel.Remove(tagName); else sel.Add(tagName);
                         refreshPlats(null, EventArgs.Empty);
                     };

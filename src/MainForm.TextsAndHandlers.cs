@@ -320,7 +320,7 @@ namespace VideoManager
             /// </summary>
             internal void CardClicked(object s, EventArgs ev)
             {
-                for (int k = 0; k < cards.Count; k++) cards[k].Selected = ((object)cards[k] == s);
+                for (int k = 0; k < cards.Count; k++) cards[k].Selected = cards[k] == s;
                 sel = ((SkinCard)s).Key;
                 // The palette is applied globally before Ui.Surface is read below, so the dialog
                 // picks up the new colour.
